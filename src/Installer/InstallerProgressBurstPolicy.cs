@@ -37,9 +37,7 @@ namespace Installer
                 return false;
             }
 
-            int percentageStep = CurrentPercentageStep;
-            TimeSpan maximumPause = CurrentMaximumPause;
-            if (percent == 100 || percent - _lastPresentedPercent >= percentageStep || elapsed - _lastPresentedAt >= maximumPause)
+            if (percent == 100 || percent - _lastPresentedPercent >= CurrentPercentageStep || elapsed - _lastPresentedAt >= CurrentMaximumPause)
             {
                 _lastPresentedPercent = percent;
                 _lastPresentedAt = elapsed;
